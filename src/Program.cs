@@ -70,7 +70,7 @@ internal static class Program
     /// Lowercase hex SHA-256 with no separators, always 64 characters, so it can be part of a file
     /// name.
     /// </summary>
-    private static string FileHash(string file) {
+    internal static string FileHash(string file) {
         using (var sha = SHA256.Create())
         using (var stream = File.OpenRead(file))
             return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using Xunit;
+
+public class ConsoleTests : IDisposable
+{
+    private readonly Sandbox box = new Sandbox();
+
+    public void Dispose() { box.Dispose(); }
+
+    [Fact]
+    public void CheckPrintsTheOfferedVersion() {
+        box.Serve("1.4.0");
+        var result = box.Launcher("--check", "--dir", box.Client);
+        Assert.Equal(0, result.Item1);
+        Assert.Equal("UPDATE_AVAILABLE version=1.4.0", result.Item2.Trim());
+    }
+
+    [Fact]
+    public void UpdateOnlyInstallsTheReleaseThenChecksCurrent() {
+        box.Serve("1.4.0");
+        var result = box.Launcher("--update-only", "--dir", box.Client);
+        Assert.Equal(0, result.Item1);
+        Assert.Equal("UPDATE_DONE version=1.4.0", result.Item2.Trim());
+        foreach (string file in new[] { "BloodlineReborn.exe", "data/map.txt", "data/sounds.pak" })
+            Assert.Equal(File.ReadAllBytes(Path.Combine(box.Release, file)), File.ReadAllBytes(box.Installed(file)));
+        Assert.Equal(64, new FileInfo(box.Installed("release.manifest.sig")).Length);
+        Assert.StartsWith("NTO-PLAYER-MANIFEST-1\nversion 1.4.0\n", File.ReadAllText(box.Installed("release.manifest")));
+        Assert.Equal("{\"version\":\"1.4.0\",\"renderer\":\"dx\"}", File.ReadAllText(box.Installed(".ntobr-update/installed.json")));
+        Assert.Equal("UPDATE_CURRENT version=1.4.0", box.Launcher("--check", "--dir", box.Client).Item2.Trim());
+    }
+
+    [Fact]
+    public void UpdateFetchesOnlyTheFilesWhoseHashDiffers() {
+        box.Serve("1.4.0");
+        box.Launcher("--update-only", "--dir", box.Client);
+        var old = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        foreach (string file in new[] { "BloodlineReborn.exe", "data/map.txt", "data/sounds.pak" })
+            File.SetLastWriteTimeUtc(box.Installed(file), old);
+        File.WriteAllText(Path.Combine(box.Release, "data", "map.txt"), "mapa 2");
+        box.Serve("1.5.0");
+        Assert.Equal("UPDATE_AVAILABLE version=1.5.0", box.Launcher("--check", "--dir", box.Client).Item2.Trim());
+        Assert.Equal(0, box.Launcher("--update-only", "--dir", box.Client).Item1);
+        Assert.Equal("mapa 2", File.ReadAllText(box.Installed("data/map.txt")));
+        Assert.NotEqual(old, File.GetLastWriteTimeUtc(box.Installed("data/map.txt")));
+        Assert.Equal(old, File.GetLastWriteTimeUtc(box.Installed("BloodlineReborn.exe")));
+        Assert.Equal(old, File.GetLastWriteTimeUtc(box.Installed("data/sounds.pak")));
+    }
+
+    [Fact]
+    public void UpdateRefusesAReleaseThatDoesNotMatchItsSignatureOrManifest() {
+        box.Serve("1.4.0");
+        // A manifest changed after it was signed, offered from a folder.
+        string tampered = Path.Combine(box.Root, "tampered");
+        Directory.CreateDirectory(tampered);
+        using (var web = new WebClient()) {
+            string manifest = Encoding.UTF8.GetString(web.DownloadData(box.Url + "release.manifest"));
+            File.WriteAllText(Path.Combine(tampered, "release.manifest"), manifest.Replace("1.4.0", "1.4.1"));
+            web.DownloadFile(box.Url + "release.manifest.sig", Path.Combine(tampered, "release.manifest.sig"));
+        }
+        string served = box.Url;
+        Environment.SetEnvironmentVariable("NTOBR_UPDATE_URL", new Uri(tampered + "/").AbsoluteUri);
+        var result = box.Launcher("--update-only", "--dir", box.Client);
+        Assert.Equal(1, result.Item1);
+        Assert.Equal("Assinatura do manifesto invalida.", result.Item3.Trim());
+        Assert.False(Directory.Exists(box.Client));
+
+        // A served file that no longer matches the signed manifest.
+        Environment.SetEnvironmentVariable("NTOBR_UPDATE_URL", served);
+        File.WriteAllText(Path.Combine(box.Release, "data", "map.txt"), "mapa trocado");
+        result = box.Launcher("--update-only", "--dir", box.Client);
+        Assert.Equal(1, result.Item1);
+        Assert.Equal("Arquivo corrompido no download: data/map.txt", result.Item3.Trim());
+        Assert.False(File.Exists(box.Installed("data/map.txt")));
+        Assert.False(File.Exists(box.Installed("data/map.txt.partial")));
+        Assert.False(File.Exists(box.Installed(".ntobr-update/installed.json")));
+    }
+}
