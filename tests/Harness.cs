@@ -1,16 +1,20 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// A temporary folder (its path holds a space) with a release of a client and two data files, a client folder, local app data for the launcher, and the update-server stand-in.
+/// A temporary folder (its path holds a space) with a release of a client and two data files, a
+/// client folder, local app data for the launcher, and the update-server stand-in.
 /// </summary>
 internal sealed class Sandbox : IDisposable
 {
@@ -96,5 +100,54 @@ internal static class Harness
     public static void Until(Func<bool> condition) {
         for (var clock = Stopwatch.StartNew(); !condition(); Thread.Sleep(50))
             Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "timed out");
+    }
+}
+
+/// <summary>
+/// Runs Program.Main with the given arguments, as the launcher starts, and reaches the LauncherForm
+/// that it opens. Every window runs on one STA thread: Mono's Windows Forms posts the awaits of
+/// every form to the thread that ran the first one.
+/// </summary>
+internal sealed class Window : IDisposable
+{
+    private static readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+    public LauncherForm Form;
+    private readonly ManualResetEventSlim ended = new ManualResetEventSlim();
+
+    static Window() {
+        var thread = new Thread(() => { foreach (Action work in Queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    public Window(params string[] args) {
+        MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+        Queue.Add(() => { main.Invoke(null, new object[] { args }); ended.Set(); });
+        Harness.Until(() => (Form = Application.OpenForms.OfType<LauncherForm>().FirstOrDefault()) != null && Form.IsHandleCreated);
+    }
+
+    public T Field<T>(string name) {
+        return (T)typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+    }
+
+    public T Ui<T>(Func<T> read) {
+        return (T)Form.Invoke(read);
+    }
+
+    public void Click(string button) {
+        Ui(() => { Field<Button>(button).PerformClick(); return 0; });
+    }
+
+    /// <summary>Waits until the retry button, the headline, the status or the play button show the state asked.</summary>
+    public void Until(Func<Window, bool> condition) {
+        Harness.Until(() => Ui(() => condition(this)));
+    }
+
+    public string Text(string label) { return Field<Control>(label).Text; }
+
+    public bool Closed { get { return ended.IsSet; } }
+
+    public void Dispose() {
+        if (!Closed) { Ui(() => { Form.Close(); return 0; }); ended.Wait(); }
     }
 }
