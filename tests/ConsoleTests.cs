@@ -78,4 +78,24 @@ public class ConsoleTests : IDisposable
         Assert.False(File.Exists(box.Installed("data/map.txt.partial")));
         Assert.False(File.Exists(box.Installed(".ntobr-update/installed.json")));
     }
+
+    [Fact]
+    public void LaunchOnlyStartsTheClientWithTheRendererGivenThenWithTheOneRemembered() {
+        box.Serve("1.4.0");
+        box.Launcher("--update-only", "--dir", box.Client);
+        box.Stop();
+        Assert.Equal(0, box.Launcher("--launch-only", "--renderer", "gl", "--dir", box.Client).Item1);
+        Assert.Equal(new[] { "--renderer gl" }, box.ClientStarts(1));
+        Assert.Equal(0, box.Launcher("--launch-only", "--dir", box.Client).Item1);
+        Assert.Equal(new[] { "--renderer gl", "--renderer gl" }, box.ClientStarts(2));
+    }
+
+    [Fact]
+    public void UpdateOnlyWithAutoLaunchStartsTheClientAfterTheUpdate() {
+        box.Serve("1.4.0");
+        var result = box.Launcher("--update-only", "--auto-launch", "--renderer", "gl", "--dir", box.Client);
+        Assert.Equal(0, result.Item1);
+        Assert.Equal(new[] { "--renderer gl" }, box.ClientStarts(1));
+        Assert.Contains("\"renderer\":\"gl\"", File.ReadAllText(box.Installed(".ntobr-update/installed.json")));
+    }
 }

@@ -13,8 +13,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// A temporary folder (its path holds a space) with a release of a client and two data files, a
-/// client folder, local app data for the launcher, and the update-server stand-in.
+/// A temporary folder (its path holds a space) with a release of the game-client stand-in and two
+/// data files, a client folder, local app data for the launcher, and the update-server stand-in.
 /// </summary>
 internal sealed class Sandbox : IDisposable
 {
@@ -28,7 +28,7 @@ internal sealed class Sandbox : IDisposable
 
     public Sandbox() {
         Directory.CreateDirectory(Path.Combine(Release, "data"));
-        File.WriteAllText(Path.Combine(Release, "BloodlineReborn.exe"), "cliente");
+        File.Copy(Path.Combine(Bin, "BloodlineReborn.exe"), Path.Combine(Release, "BloodlineReborn.exe"));
         File.WriteAllText(Path.Combine(Release, "data", "map.txt"), "mapa 1");
         File.WriteAllBytes(Path.Combine(Release, "data", "sounds.pak"), new byte[300000]);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
@@ -87,6 +87,13 @@ internal sealed class Sandbox : IDisposable
 
     public string Log {
         get { return File.ReadAllText(Path.Combine(Data, "ALBETIA Games", "Bloodline Reborn", "logs", "launcher.log")); }
+    }
+
+    /// <summary>What the game-client stand-in wrote, once it has written as many lines as asked.</summary>
+    public string[] ClientStarts(int count) {
+        string file = Path.Combine(Client, "client-started.log");
+        Harness.Until(() => File.Exists(file) && File.ReadAllLines(file).Length >= count);
+        return File.ReadAllLines(file);
     }
 
     public void Dispose() {

@@ -75,4 +75,17 @@ public class WindowTests : IDisposable
             Assert.Equal("mapa 1", File.ReadAllText(box.Installed("data/map.txt")));
         }
     }
+
+    [Fact]
+    public void PlayStartsTheClientWithTheCheckboxRendererAndCloses() {
+        box.Serve("1.4.0");
+        box.Launcher("--update-only", "--dir", box.Client);
+        using (var window = new Window("--dir", box.Client)) {
+            window.Until(w => w.Field<Button>("play").Enabled);
+            window.Ui(() => window.Field<CheckBox>("gl").Checked = true);
+            window.Click("play");
+            Assert.Equal(new[] { "--renderer gl" }, box.ClientStarts(1));
+            Harness.Until(() => window.Closed);
+        }
+    }
 }
