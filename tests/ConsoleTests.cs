@@ -98,4 +98,45 @@ public class ConsoleTests : IDisposable
         Assert.Equal(new[] { "--renderer gl" }, box.ClientStarts(1));
         Assert.Contains("\"renderer\":\"gl\"", File.ReadAllText(box.Installed(".ntobr-update/installed.json")));
     }
+
+    [Fact]
+    public void InstalledLauncherHandsOffToItsHashNamedCopy() {
+        box.Serve("1.4.0");
+        box.Launcher("--update-only", "--dir", box.Client);
+        string installed = box.Installed("BloodlineRebornLauncher.exe");
+        File.Copy(Path.Combine(Sandbox.Bin, "BloodlineRebornLauncher.exe"), installed);
+        string hash = Program.FileHash(installed);
+        string runner = Path.Combine(box.Data, "ALBETIA Games", "Bloodline Reborn Updater", "runner-" + hash + ".exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(runner));
+        File.WriteAllText(runner, "stale");
+        var result = box.Run(installed, "--check");
+        Assert.Equal(0, result.Item1);
+        string[] lines = result.Item2.Trim().Split('\n');
+        Assert.Matches("^UPDATE_HANDOFF_STARTED pid=[0-9]+$", lines[0]);
+        Assert.Equal("UPDATE_CURRENT version=1.4.0", lines[1]);
+        Assert.Equal(hash, Program.FileHash(runner));
+    }
+
+    [Fact]
+    public void ClientFolderIsTheLastDirThenTheClientSubfolder() {
+        box.Serve("1.4.0");
+        box.Launcher("--update-only", "--dir", box.Client);
+        string empty = Path.Combine(box.Root, "empty");
+        Assert.Equal("UPDATE_CURRENT version=1.4.0", box.Launcher("--check", "--dir", empty, "--dir", box.Client).Item2.Trim());
+        Assert.Equal("UPDATE_AVAILABLE version=1.4.0", box.Launcher("--check", "--dir", box.Client, "--dir", empty).Item2.Trim());
+        string portable = Path.Combine(box.Root, "BloodlineRebornLauncher.exe");
+        File.Copy(Path.Combine(Sandbox.Bin, "BloodlineRebornLauncher.exe"), portable);
+        Assert.Equal("UPDATE_CURRENT version=1.4.0", box.Run(portable, "--check").Item2.Trim());
+    }
+
+    [Theory]
+    [InlineData("Modo grafico invalido.", "--check", "--renderer", "vulkan")]
+    [InlineData("Processo de reinicio invalido.", "--update-only", "--wait-pid", "0")]
+    [InlineData("Parametro incompleto: --dir", "--check", "--dir")]
+    public void BadOptionsAreRefusedOnStderrAndInTheLog(string message, params string[] args) {
+        var result = box.Launcher(args);
+        Assert.Equal(1, result.Item1);
+        Assert.Equal(message, result.Item3.Trim());
+        Assert.Contains(message, box.Log);
+    }
 }
