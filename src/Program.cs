@@ -6,10 +6,8 @@
  * folder serves the fast launch, the renderer choice and the update run.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,8 +15,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
 
 internal static class Program
 {
