@@ -96,7 +96,6 @@ internal static class Program
         // Only the installed executable hands off; any other path, including the runner copy,
         // returns null and the caller goes on.
         if (!string.Equals(self, installed, StringComparison.OrdinalIgnoreCase)) return null;
-        new NtoUpdate(dir);
         string runnerDir = RunnerDirectory(dir); SafeDirectory(runnerDir);
         string hash = FileHash(self);
         // Naming the copy by its hash means each launcher build gets its own runner file, and an
