@@ -11,6 +11,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 /// <summary>
@@ -257,7 +258,7 @@ internal class LauncherForm : Form {
         try {
             // Code after await resumes on the UI thread, and IsDisposed guards against a form
             // closed meanwhile.
-            available = await System.Threading.Tasks.Task.Run<bool>(() => update.CheckAvailable());
+            available = await Task.Run(() => update.CheckAvailable());
             if (IsDisposed) return;
             headline.Text = available ? (canPlay ? "Atualização disponível" : "Vamos começar?") : "Cliente atualizado";
             status.Text = available ? (canPlay ? "Uma nova versão está disponível. Você escolhe quando atualizar." : "Clique em Instalar jogo para baixar os arquivos.")
@@ -291,13 +292,13 @@ internal class LauncherForm : Form {
         status.ForeColor = Color.FromArgb(211, 198, 211); detail.Text = "Aguarde só um instante";
         try {
             // Run's integer result is unused; finishing without an exception counts as success.
-            await System.Threading.Tasks.Task.Run<int>(() => update.Run(false));
+            await Task.Run(() => update.Run(false));
             headline.Text = "Sua jornada continua";
             detail.Text = "Cliente " + update.ClientVersion + " | Arquivos conferidos";
             available = false; retry.Text = "JÁ ESTÁ ATUALIZADO"; retry.Primary = false; retry.Invalidate();
             if (autoLaunch) {
                 status.Text = "Atualização concluída. Abrindo o jogo...";
-                await System.Threading.Tasks.Task.Delay(500);
+                await Task.Delay(500);
                 // During the delay, busy and applying are still set, so a close sets Cancelled and
                 // leads to the cancellation branch instead of a launch.
                 if (NtoUpdate.Cancelled) throw new OperationCanceledException();
