@@ -174,7 +174,7 @@ internal class LauncherForm : Form {
             Font = new Font("Segoe UI", 9), BackColor = Surface, TabIndex = 2 };
         // One button serves both actions: once a check finds an update, it applies it; otherwise
         // it checks again.
-        retry.Click += (s, e) => { if (available) BeginUpdate(); else BeginInspect(); };
+        retry.Click += (s, e) => { if (available) BeginUpdate(); else BeginCheck(); };
         card.Controls.Add(retry);
 
         update = new NtoUpdate(root);
@@ -199,7 +199,7 @@ internal class LauncherForm : Form {
         };
         // Work starts on Shown so the window handle already exists when progress calls
         // BeginInvoke.
-        Shown += (s, e) => { if (explicitUpdate) BeginUpdate(); else BeginInspect(); };
+        Shown += (s, e) => { if (explicitUpdate) BeginUpdate(); else BeginCheck(); };
     }
 
     protected override void OnHandleCreated(EventArgs e) {
@@ -241,7 +241,7 @@ internal class LauncherForm : Form {
         detail.Text = "Verifique a mensagem e tente novamente.";
     }
 
-    private async void BeginInspect() {
+    private async void BeginCheck() {
         if (busy) return;
         busy = true; available = false;
         // Play stays enabled during the check whenever an installation already exists, so the
